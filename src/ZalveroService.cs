@@ -54,6 +54,7 @@ namespace zalvero
 	private const string OUTSIDE_NETWORK_IP_PARAM = "OutsideNetworkIp";
 	private const string RESOLUTION_VERSION_PARAM = "ResolutionVersionParam";
 	private const string DEFAULT_LOCAL = "DefaultLocal";
+	private const string OUTSIDE_IP_URL_PARAM = "OutsideIpUrl";
 
 	private const char REGEX_COMMA = ',';
 	private const char REGEX_DASH = '-';
@@ -64,6 +65,7 @@ namespace zalvero
 	private string m_lanlevoNetbiosName = "lanlevo";
 	private string m_lanlevoLocalIp = "";
 	private string m_outsideNetworkIp = "";
+	private string m_outsideIpUrl = "";
 
 
 	private string m_remoteDnsIp = "";
@@ -170,6 +172,8 @@ namespace zalvero
 					m_outsideNetworkIpList.Add(s);
 				}
 			}
+
+			m_outsideIpUrl = getStringParam(OUTSIDE_IP_URL_PARAM, "http://203.0.113.10/media/action/myip", false);
 
 			m_useV2Resolution = getBoolParam(USE_V2_RESOLUTION, false, true);
 			m_defaultLocal = getBoolParam(DEFAULT_LOCAL, true, false);
@@ -327,7 +331,7 @@ namespace zalvero
 
 
 		// disable HTTP caching on our requests (so we always get fresh data)
-		HttpRequestCachePolicy noCachePolicy = new HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
+		noCachePolicy = new HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
 		WebRequest.DefaultCachePolicy = noCachePolicy;
 		WebRequest.DefaultWebProxy = null;
 
@@ -516,7 +520,7 @@ namespace zalvero
 		try
 		{
 			
-			HttpWebRequest webRequest = (HttpWebRequest) WebRequest.Create("http://203.0.113.10/media/action/myip");
+			HttpWebRequest webRequest = (HttpWebRequest) WebRequest.Create(m_outsideIpUrl);
 			webRequest.Method = "Get";
 			webRequest.Proxy = null;
 			webRequest.CachePolicy = noCachePolicy;
