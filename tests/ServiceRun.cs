@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
-using zalvero;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
