@@ -429,12 +429,14 @@ namespace zalvero
 	{
 		try
 		{
-			RegistryKey sys = Registry.LocalMachine.OpenSubKey("System");
-			RegistryKey cur = sys.OpenSubKey("CurrentControlSet");
-			RegistryKey svc = cur.OpenSubKey("Services");
-			RegistryKey skey = svc.OpenSubKey(SERVICE_NAME, false);
-			RegistryKey parm = skey.OpenSubKey("Parameters", false);
-			return parm.GetValue(paramName);
+			using (RegistryKey sys = Registry.LocalMachine.OpenSubKey("System"))
+			using (RegistryKey cur = sys.OpenSubKey("CurrentControlSet"))
+			using (RegistryKey svc = cur.OpenSubKey("Services"))
+			using (RegistryKey skey = svc.OpenSubKey(SERVICE_NAME, false))
+			using (RegistryKey parm = skey.OpenSubKey("Parameters", false))
+			{
+				return parm.GetValue(paramName);
+			}
 		}
 		catch (System.Exception ex)
 		{
@@ -455,7 +457,7 @@ namespace zalvero
 
 		try
 		{
-			string request = "http://" + m_remoteRegIp + ":" + m_remotePort + "/mc?action=reg" + "&hid=" + m_hardwareId + "&key=" + m_securityKey+"&cn="+ Environment.MachineName+ "&user=" + getLoggedOnUsername();
+			string request = "http://" + m_remoteRegIp + ":" + m_remotePort + "/mc?action=reg" + "&hid=" + m_hardwareId + "&key=" + m_securityKey+"&cn="+ Environment.MachineName+ "&user=" + Uri.EscapeDataString(getLoggedOnUsername());
 			if (m_debugLevel >= DEBUG_LEVEL_2)
 			{
 				EventLog.WriteEntry(sSource, "Sending registration request: " + request.Replace("&key=" + m_securityKey, "&key=****"));
@@ -481,8 +483,9 @@ namespace zalvero
 				}
 				return;
 			}
-			String str = "";
-			if ((str = reader.ReadLine()) == null)
+			String str = reader.ReadLine();
+			reader.Close();
+			if (str == null)
 			{
 				if (m_debugLevel >= DEBUG_LEVEL_2)
 				{
@@ -529,6 +532,7 @@ namespace zalvero
 			HttpWebResponse response = (HttpWebResponse) webRequest.GetResponse();
 			StreamReader reader = new StreamReader(response.GetResponseStream());
 			String str = reader.ReadToEnd();
+			reader.Close();
 
 			if (str == null || str.Length == 0)
 			{
@@ -738,8 +742,9 @@ namespace zalvero
 							}
 							reader = new StreamReader(webRequest.GetResponse().GetResponseStream());
 
-							String str = "";
-							if ((str = reader.ReadLine()) == null)
+							String str = reader.ReadLine();
+							reader.Close();
+							if (str == null)
 							{
 								if (m_debugLevel >= DEBUG_LEVEL_2)
 								{
@@ -1033,7 +1038,10 @@ namespace zalvero
 	{
 		try
 		{	
-			Process.Start("ipconfig", "/flushdns");
+			using (Process flush = Process.Start("ipconfig", "/flushdns"))
+			{
+				flush.WaitForExit();
+			}
 		}
 		catch (System.Exception ex)
 		{
@@ -1140,6 +1148,12 @@ namespace zalvero
 
 	protected override void OnStop()
 	{
+		if (registrationTimer != null)
+		{
+			registrationTimer.Stop();
+		}
+		NetworkChange.NetworkAvailabilityChanged -= new NetworkAvailabilityChangedEventHandler(NetworkAvailabilityChanged);
+		NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkAddressChanged);
 		if (m_debugLevel >= DEBUG_LEVEL_2)
 		{
 			EventLog.WriteEntry(sSource, "Service is stopping, will set all DNS back to auto.");

@@ -173,11 +173,13 @@ namespace zalvero.Tests
 		[Fact]
 		public void Job8_TimerRunsTheCheckAgain()
 		{
-			using (ServiceRun run = new ServiceRun(with(ServiceRun.AWAY, "RegistrationIntervalMillis", 5000)).Start())
+			// Each check asks for the status, then registers: the third check needs the earlier answers closed.
+			using (ServiceRun run = new ServiceRun("UseV2Resolution", 1, "UseRemoteDnsIfInterfaceEnabled", ServiceRun.UpAdapter, "RegistrationIntervalMillis", 5000).Start())
 			{
 				Assert.Single(run.Registrations);
-				ServiceRun.WaitFor(() => run.Registrations.Length >= 2, 15000);
-				Assert.Equal(2, run.Registrations.Length);
+				ServiceRun.WaitFor(() => run.Registrations.Length >= 3, 20000);
+				Assert.Equal(3, run.Registrations.Length);
+				Assert.Equal(3, run.ServerLines.Count(l => l.StartsWith("status check")));
 			}
 		}
 

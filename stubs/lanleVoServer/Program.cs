@@ -50,7 +50,7 @@ namespace lanleVoServer
 				}
 				using (StreamWriter writer = new StreamWriter(context.Response.OutputStream))
 				{
-					writer.Write(answer);
+					writer.WriteLine(answer);
 				}
 			}
 		}
