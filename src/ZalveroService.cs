@@ -242,24 +242,24 @@ namespace zalvero
 				String message = "";
 				message += "Loaded Parameters:\r\n\r\n";
 				message += "Debug Level: " + m_debugLevel + "\r\n";
-				foreach (Object obj in m_lanlevoNetbiosNameList)
+				foreach (Object netbiosName in m_lanlevoNetbiosNameList)
 				{
-					message = message + "lanleVo Netbios Name: " + obj.ToString() + "\r\n";
+					message = message + "lanleVo Netbios Name: " + netbiosName.ToString() + "\r\n";
 				}
 
-				foreach (Object obj in m_useLocalDnsIfEnabledInterfaceList)
+				foreach (Object pattern in m_useLocalDnsIfEnabledInterfaceList)
 				{
-					message = message + "Use Local DNS If Interface Enabled: " + obj.ToString() + "\r\n";
+					message = message + "Use Local DNS If Interface Enabled: " + pattern.ToString() + "\r\n";
 				}
 
-				foreach (Object obj in m_useRemoteDnsIfEnabledInterfaceList)
+				foreach (Object pattern in m_useRemoteDnsIfEnabledInterfaceList)
 				{
-					message = message + "Use Remote DNS If Interface Enabled: " + obj.ToString() + "\r\n";
+					message = message + "Use Remote DNS If Interface Enabled: " + pattern.ToString() + "\r\n";
 				}
 
-				foreach (Object obj in m_doNotSetDnsOnAdapterList)
+				foreach (Object pattern in m_doNotSetDnsOnAdapterList)
 				{
-					message = message + "Will not set DNS settings on adapter: " + obj.ToString() + "\r\n";
+					message = message + "Will not set DNS settings on adapter: " + pattern.ToString() + "\r\n";
 				}
 
 				message = message + "lanleVo Local IP: " + m_lanlevoLocalIp + "\r\n";
@@ -299,11 +299,10 @@ namespace zalvero
 		try
 		{
 			ManagementClass mClass = new ManagementClass("win32_processor");
-			ManagementObjectCollection cla = mClass.GetInstances();
-			foreach (ManagementObject mObj in cla)
+			ManagementObjectCollection processors = mClass.GetInstances();
+			foreach (ManagementObject mObj in processors)
 			{
-				String deviceId = mObj.Properties["processorID"].Value.ToString();
-				return deviceId;
+				return mObj.Properties["processorID"].Value.ToString();
 			}
 
 			return "";
@@ -598,12 +597,12 @@ namespace zalvero
 			
 			if (!isEmpty(outsideIp))
 			{
-				foreach (Object obj in m_outsideNetworkIpList)
+				foreach (Object outsideNetworkIp in m_outsideNetworkIpList)
 				{
 					try
 					{
 						
-						if (obj.ToString().Contains(REGEX_DASH))
+						if (outsideNetworkIp.ToString().Contains(REGEX_DASH))
 						{
 							if (m_debugLevel >= DEBUG_LEVEL_3)
 							{
@@ -611,14 +610,14 @@ namespace zalvero
 							}
 							
 							// if there is a dash, we will use a range of IPs to determine if we are on the network.
-							String[] ipRange = obj.ToString().Split(REGEX_DASH);
+							String[] ipRange = outsideNetworkIp.ToString().Split(REGEX_DASH);
 							
 							// if the range is not valid, we'll skip.
 							if (ipRange.Length != 2) 
 							{
 								if (m_debugLevel >= DEBUG_LEVEL_2)
 								{
-									EventLog.WriteEntry(sSource, "Invalid Ip Range detected, skipping: " + obj.ToString());
+									EventLog.WriteEntry(sSource, "Invalid Ip Range detected, skipping: " + outsideNetworkIp.ToString());
 								}
 								continue;
 							}
@@ -654,9 +653,9 @@ namespace zalvero
 						
 							if (m_debugLevel >= DEBUG_LEVEL_3)
 							{
-								EventLog.WriteEntry(sSource, "Comparing external IP " + outsideIp + " to " + obj.ToString());
+								EventLog.WriteEntry(sSource, "Comparing external IP " + outsideIp + " to " + outsideNetworkIp.ToString());
 							}
-							if (obj.ToString().Equals(outsideIp))
+							if (outsideNetworkIp.ToString().Equals(outsideIp))
 							{
 								if (m_debugLevel >= DEBUG_LEVEL_3)
 								{
@@ -703,7 +702,7 @@ namespace zalvero
 			IPAddress[] addresses;
 			IEnumerator lanlevoLocalIpListEnumerator =m_lanlevoLocalIpList.GetEnumerator();
 				
-			foreach (Object obj in m_lanlevoNetbiosNameList)
+			foreach (Object netbiosName in m_lanlevoNetbiosNameList)
 			{
 				try
 				{
@@ -780,7 +779,7 @@ namespace zalvero
 						else
 						{
 							flushDns();
-							hostEntry = Dns.GetHostEntry(obj.ToString());
+							hostEntry = Dns.GetHostEntry(netbiosName.ToString());
 							 addresses = hostEntry.AddressList;
 							if (addresses.Length <= 0)
 							{
@@ -859,10 +858,10 @@ namespace zalvero
 						{
 							EventLog.WriteEntry(sSource, "Interface: " + adapter.Description + " is up, will check for ignore pattern.");
 						}
-						IEnumerator enumerator1 = m_useRemoteDnsIfEnabledInterfaceList.GetEnumerator();
-						while (enumerator1.MoveNext())
+						IEnumerator patternEnumerator = m_useRemoteDnsIfEnabledInterfaceList.GetEnumerator();
+						while (patternEnumerator.MoveNext())
 						{
-							if (adapter.Description.ToLower().Contains(enumerator1.Current.ToString().ToLower()))
+							if (adapter.Description.ToLower().Contains(patternEnumerator.Current.ToString().ToLower()))
 							{
 								if (m_debugLevel >= DEBUG_LEVEL_2)
 								{
@@ -893,10 +892,10 @@ namespace zalvero
 					{
 						EventLog.WriteEntry(sSource, "Interface: " + adapter.Description + " is up, will check to see if we should use local dns if this interface is enabled.");
 					}
-					IEnumerator enumerator1 = m_useLocalDnsIfEnabledInterfaceList.GetEnumerator();
-					while (enumerator1.MoveNext())
+					IEnumerator patternEnumerator = m_useLocalDnsIfEnabledInterfaceList.GetEnumerator();
+					while (patternEnumerator.MoveNext())
 					{
-						if (adapter.Description.ToLower().Contains(enumerator1.Current.ToString().ToLower()))
+						if (adapter.Description.ToLower().Contains(patternEnumerator.Current.ToString().ToLower()))
 						{
 							if (m_debugLevel >= DEBUG_LEVEL_2)
 							{
@@ -938,10 +937,10 @@ namespace zalvero
 					// determine if we should ignore this adapter
 					if (m_doNotSetDnsOnAdapterList.Count > 0) 
 					{
-						IEnumerator enumerator1 = m_doNotSetDnsOnAdapterList.GetEnumerator();
-						while (enumerator1.MoveNext())
+						IEnumerator patternEnumerator = m_doNotSetDnsOnAdapterList.GetEnumerator();
+						while (patternEnumerator.MoveNext())
 						{
-							if (adapter.Description.ToLower().Contains(enumerator1.Current.ToString().ToLower()))
+							if (adapter.Description.ToLower().Contains(patternEnumerator.Current.ToString().ToLower()))
 							{
 								if (m_debugLevel >= DEBUG_LEVEL_2)
 								{
