@@ -1095,7 +1095,7 @@ namespace zalvero
 						EventLog.WriteEntry(sSource, "Setting dns for adapter: " + MO["Description"]);
 					}
 					ManagementBaseObject newDNS = MO.GetMethodParameters("SetDNSServerSearchOrder");
-					newDNS["DNSServerSearchOrder"] = DNS.Split(',');
+					newDNS["DNSServerSearchOrder"] = DNS.Split(REGEX_COMMA);
 					MO.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
 				}
 				catch (Exception)
