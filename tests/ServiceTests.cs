@@ -7,7 +7,7 @@ using Xunit;
 
 namespace zalvero.Tests
 {
-	// One test for each job of ../shared/jobs.md (JobN_...), then the rules and error paths they rest on.
+	// One test for each job of the service, then the rules and error paths they rest on.
 	public class ServiceTests
 	{
 		private static object[] with(object[] settings, params object[] more)
@@ -25,7 +25,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job1_StartLoadsTheParameters()
+		public void StartLoadsTheParameters()
 		{
 			using (ServiceRun run = new ServiceRun("lanleVoNetbiosName", "alpha,beta").Start())
 			{
@@ -51,7 +51,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job2_OutsideIpInRange_IsLocal()
+		public void OutsideIpInRange_IsLocal()
 		{
 			using (ServiceRun run = new ServiceRun("ResolutionVersionParam", 3, "OutsideNetworkIp", "198.51.100.7,127.0.0.1-127.0.0.9", "DefaultLocal", 0).Start())
 			{
@@ -86,7 +86,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job3_StatusCheckSucceeds_IsLocal()
+		public void StatusCheckSucceeds_IsLocal()
 		{
 			using (ServiceRun run = new ServiceRun("UseV2Resolution", 1).Start())
 			{
@@ -97,7 +97,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job4_NameResolvesToTheLocalIp_IsLocal_ElseAway()
+		public void NameResolvesToTheLocalIp_IsLocal_ElseAway()
 		{
 			using (ServiceRun run = new ServiceRun("lanleVoNetbiosName", "localhost", "lanleVoLocalIp", "127.0.0.1").Start())
 			{
@@ -112,7 +112,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job5_InterfaceListsOverrideTheLocation()
+		public void InterfaceListsOverrideTheLocation()
 		{
 			using (ServiceRun run = new ServiceRun("UseV2Resolution", 1, "UseRemoteDnsIfInterfaceEnabled", ServiceRun.UpAdapter).Start())
 			{
@@ -125,7 +125,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job6_AwaySetsTheRemoteDns_ExceptOnIgnoredAdapters()
+		public void AwaySetsTheRemoteDns_ExceptOnIgnoredAdapters()
 		{
 			string ignored = ServiceRun.DnsAdapters.Last();
 			using (ServiceRun run = new ServiceRun(with(ServiceRun.AWAY, "DoNotSetDnsOnAdapters", "no-such-adapter," + ignored)).Start())
@@ -147,7 +147,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job7_AwayRegistersWithTheServer_WithTheKeyMasked()
+		public void AwayRegistersWithTheServer_WithTheKeyMasked()
 		{
 			using (ServiceRun run = new ServiceRun(ServiceRun.AWAY).Start())
 			{
@@ -171,7 +171,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job8_TimerRunsTheCheckAgain()
+		public void TimerRunsTheCheckAgain()
 		{
 			// Each check asks for the status, then registers: the third check needs the earlier answers closed.
 			using (ServiceRun run = new ServiceRun("UseV2Resolution", 1, "UseRemoteDnsIfInterfaceEnabled", ServiceRun.UpAdapter, "RegistrationIntervalMillis", 5000).Start())
@@ -196,7 +196,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job9_AddressChangeRunsTheCheckAgain()
+		public void AddressChangeRunsTheCheckAgain()
 		{
 			using (ServiceRun run = new ServiceRun(ServiceRun.AWAY).StartHost())
 			{
@@ -227,7 +227,7 @@ namespace zalvero.Tests
 		}
 
 		[Fact]
-		public void Job10_StopSetsDnsBackToAutomatic()
+		public void StopSetsDnsBackToAutomatic()
 		{
 			using (ServiceRun run = new ServiceRun(ServiceRun.AWAY).Start())
 			{
